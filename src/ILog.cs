@@ -1,0 +1,10 @@
+namespace uTorrentRemote
+{
+    /// <summary>
+    /// Defines an interface that can log messages
+    /// </summary>
+    public interface ILog
+    {
+        void Write(string str);
+    }
+}
