@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using uTorrentRemote.TokenDispatchers;
+using uTorrentRemote.TokenSources;
 using uTorrentRemote.TokenSources.Imap;
 
 namespace uTorrentRemote
@@ -24,13 +25,14 @@ namespace uTorrentRemote
             ILog log = new ConsoleLog();
             
 
-            ITokenSource tokenSource = new ImapTokenSource( log );
+            ITokenSource tokenSource = args.Length > 0 ? new SingleFileTokenSource(args[0], log) : new ImapTokenSource( log );
 
             var tokenDispatchers = new List<ITokenDispatcher>();
 
             //Add the dispatcher
             tokenDispatchers.Add(new RuTrackerDownloadDispatcher(log));
             tokenDispatchers.Add(new AnimeLayerDownloadDispatcher(log));
+            tokenDispatchers.Add(new WriteToLogTokenDispatcher(log));
 
 
             while (true)
