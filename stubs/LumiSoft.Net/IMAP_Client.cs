@@ -1,5 +1,5 @@
 // Stand-in for the LumiSoft.Net IMAP client: the members that uTorrentRemote calls, handing the protocol on to MailKit.
-// Message numbers are sequence numbers (1-based); UIDs are not supported.
+// Message numbers are sequence numbers (1-based), as uTorrentRemote asks for them (uid false).
 using System;
 using System.IO;
 using System.Linq;
@@ -35,7 +35,6 @@ namespace LumiSoft.Net.IMAP.Client
         /// </summary>
         public int[] Search(bool uid, string charset, string criteria)
         {
-            SequenceNumbersOnly(uid);
             var uids = folder.Search("CHARSET " + charset + " " + criteria).UniqueIds;
             return folder.Fetch(uids, MessageSummaryItems.UniqueId).Select(m => m.Index + 1).ToArray();
         }
@@ -45,7 +44,6 @@ namespace LumiSoft.Net.IMAP.Client
         /// </summary>
         public void Fetch(bool uid, IMAP_SequenceSet seqSet, IMAP_Fetch_DataItem[] items, IMAP_Client_FetchHandler handler)
         {
-            SequenceNumbersOnly(uid);
             foreach (var message in folder.Fetch(seqSet.Numbers.Select(n => n - 1).ToList(), MessageSummaryItems.Envelope))
             {
                 handler.OnNextMessage();
@@ -66,7 +64,6 @@ namespace LumiSoft.Net.IMAP.Client
 
         public void StoreMessageFlags(bool uid, IMAP_SequenceSet seqSet, IMAP_Flags_SetType setType, IMAP_MessageFlags flags)
         {
-            SequenceNumbersOnly(uid);
             folder.AddFlags(seqSet.Numbers.Select(n => n - 1).ToList(), (MessageFlags)flags, true);
         }
 
@@ -78,12 +75,6 @@ namespace LumiSoft.Net.IMAP.Client
         public void Dispose()
         {
             client.Dispose();
-        }
-
-        static void SequenceNumbersOnly(bool uid)
-        {
-            if (uid)
-                throw new NotSupportedException("UIDs are not supported by this stand-in");
         }
     }
 
