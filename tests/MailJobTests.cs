@@ -1,6 +1,8 @@
+using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using MailKit;
 using MailKit.Net.Imap;
@@ -64,6 +66,27 @@ namespace uTorrentRemote.Tests
             Assert.Equal(new[] { true, false, true, false }, seen);
             Assert.Null(source.FetchNextToken());
             Assert.False(new ImapTokenSource(new ListLog()).IsNextTokenAvailable());
+        }
+
+        [Fact]
+        public void UnreachableMailServerIsLoggedAndGivesNoToken()
+        {
+            var settings = ConfigurationManager.AppSettings;
+            var isReadOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
+            var port = settings["imap_port"];
+            isReadOnly.SetValue(settings, false);
+            settings["imap_port"] = "1";
+            try
+            {
+                var log = new ListLog();
+                Assert.False(new ImapTokenSource(log).IsNextTokenAvailable());
+                log.WaitFor("Exception: ");
+            }
+            finally
+            {
+                settings["imap_port"] = port;
+                isReadOnly.SetValue(settings, true);
+            }
         }
 
         [Fact]

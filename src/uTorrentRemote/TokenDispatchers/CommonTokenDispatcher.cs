@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -41,7 +42,7 @@ namespace uTorrentRemote.TokenDispatchers
         /// <summary>
         /// dictionary conteining URLs to be tried and their flags
         /// </summary>
-        protected Dictionary<string, bool> urls = new Dictionary<string, bool>();
+        protected ConcurrentDictionary<string, bool> urls = new ConcurrentDictionary<string, bool>();
 
         /// <summary>
         /// Method to implement the specific rules to download URL
@@ -67,7 +68,8 @@ namespace uTorrentRemote.TokenDispatchers
             if( !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
             var now = DateTime.Now;
-            string filename = string.Format("{0:D4}-{1:D2}-{2:D2}_{3:D2}-{4:D2}-{5:D2}_{6}.torrent", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
+            //the worker's thread id keeps apart the files of two dispatchers saved in the same millisecond
+            string filename = string.Format("{0:D4}-{1:D2}-{2:D2}_{3:D2}-{4:D2}-{5:D2}_{6}_{7}.torrent", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond, System.Threading.Thread.CurrentThread.ManagedThreadId);
             string path = Path.Combine(dir,filename);
             return path;
         }

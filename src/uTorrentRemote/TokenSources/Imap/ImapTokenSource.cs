@@ -55,33 +55,40 @@ namespace uTorrentRemote.TokenSources.Imap
             tokens.Clear();
             currentIndex = 0;
             tokens = new List<Token>();
-            using (var imapWrapper = new ImapWrapper(log))
+            try
             {
-                var imapMessages = imapWrapper.GetUnseenMessages("utorrent");
-                if (imapMessages != null)
+                using (var imapWrapper = new ImapWrapper(log))
                 {
-                    log.Write( "Received messages: " + imapMessages.Count );
-                    int t = 0;
-                    foreach (var imapMessage in imapMessages)
-                    {                     
-                        foreach ( var reg in tokenRegexs )
-                        {
-                            var regex = new Regex(reg, RegexOptions.Multiline | RegexOptions.IgnoreCase );
-                            var matchCollection = regex.Matches(imapMessage.Body);
-                            foreach (Match match in matchCollection)
+                    var imapMessages = imapWrapper.GetUnseenMessages("utorrent");
+                    if (imapMessages != null)
+                    {
+                        log.Write( "Received messages: " + imapMessages.Count );
+                        int t = 0;
+                        foreach (var imapMessage in imapMessages)
+                        {                     
+                            foreach ( var reg in tokenRegexs )
                             {
-                                Token token = new Token(match.Value);
-                                if (!tokens.Contains(token))
+                                var regex = new Regex(reg, RegexOptions.Multiline | RegexOptions.IgnoreCase );
+                                var matchCollection = regex.Matches(imapMessage.Body);
+                                foreach (Match match in matchCollection)
                                 {
-                                    t += 1;
-                                    tokens.Add(token);
+                                    Token token = new Token(match.Value);
+                                    if (!tokens.Contains(token))
+                                    {
+                                        t += 1;
+                                        tokens.Add(token);
+                                    }
                                 }
                             }
-                        }
-                        imapWrapper.MarkSeen(imapMessage);
+                            imapWrapper.MarkSeen(imapMessage);
                         
+                        }
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                log.Write("Exception: " + e.Message);
             }
             isInitiated = true;
             lastInitDateStamp = DateTime.Now;

@@ -132,6 +132,8 @@ namespace uTorrentRemote.TokenSources.Imap
                 IMAP_SequenceSet sec = new IMAP_SequenceSet();
                 sec.Parse(string.Join(",", unseen_ids));
                 client.Fetch( false, sec, new[] { new IMAP_Fetch_DataItem_Envelope() }, fetchHandler);
+                //the fetch is synchronous: a subject that has not come by now will not come
+                countToLoad = 0;
                 while (countToLoad > 0)
                 {
                     System.Threading.Thread.Sleep(500);
@@ -215,6 +217,8 @@ namespace uTorrentRemote.TokenSources.Imap
 
                 result = new List<ImapMessage>();
                 client.Fetch(false, sec, new IMAP_Fetch_DataItem[] { new IMAP_Fetch_DataItem_Envelope(), new IMAP_Fetch_DataItem_BodyPeek() }, fetchHandler);
+                //the fetch is synchronous: a message that has not come by now will not come
+                countToLoad = 0;
                 while (countToLoad > 0)
                 {
                     System.Threading.Thread.Sleep(500);
