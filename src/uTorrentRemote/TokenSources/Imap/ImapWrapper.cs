@@ -41,16 +41,16 @@ namespace uTorrentRemote.TokenSources.Imap
                 return null;
             try 
             {
-                var step1 = new WrapperStep1( client, subject, unseen_ids );
+                var subjectFilterStep = new SubjectFilterStep( client, subject, unseen_ids );
 
-                var subjectids = step1.GetIdsWithSubject();
+                var subjectids = subjectFilterStep.GetIdsWithSubject();
 
                 if (subjectids.Count() == 0)
                     return null;
 
-                var step2 = new WrapperStep2(client, subjectids);
+                var messageLoadStep = new MessageLoadStep(client, subjectids);
 
-                return step2.GetMessages();
+                return messageLoadStep.GetMessages();
             }
             catch (Exception ee)
             {
@@ -93,7 +93,7 @@ namespace uTorrentRemote.TokenSources.Imap
         /// <summary>
         /// Check subjects of all messages
         /// </summary>
-        private sealed class WrapperStep1 : WrapperStep
+        private sealed class SubjectFilterStep : WrapperStep
         {
             //stores unseen ids of all messages
             private int[] unseen_ids;
@@ -108,7 +108,7 @@ namespace uTorrentRemote.TokenSources.Imap
 
             int currentIndex = 0;
 
-            public WrapperStep1(IMAP_Client client, string subject, int[] unseen_ids ) : base(client)
+            public SubjectFilterStep(IMAP_Client client, string subject, int[] unseen_ids ) : base(client)
             {
                 this.subject = subject;
                 this.unseen_ids = unseen_ids;
@@ -159,7 +159,7 @@ namespace uTorrentRemote.TokenSources.Imap
             }
         }
 
-        private sealed class WrapperStep2 : WrapperStep
+        private sealed class MessageLoadStep : WrapperStep
         {
             /// <summary>
             /// Array of unseen isd
@@ -191,7 +191,7 @@ namespace uTorrentRemote.TokenSources.Imap
             /// </summary>
             MemoryStream storeStream = null;
 
-            public WrapperStep2(IMAP_Client client, int[] ids) : base(client) 
+            public MessageLoadStep(IMAP_Client client, int[] ids) : base(client) 
             {
                 this.ids = ids;
             }
