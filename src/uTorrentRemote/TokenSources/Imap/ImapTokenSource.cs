@@ -63,7 +63,7 @@ namespace uTorrentRemote.TokenSources.Imap
                     if (imapMessages != null)
                     {
                         log.Write( "Received messages: " + imapMessages.Count );
-                        int t = 0;
+                        int addedTokenCount = 0;
                         foreach (var imapMessage in imapMessages)
                         {                     
                             foreach ( var reg in tokenRegexs )
@@ -75,7 +75,7 @@ namespace uTorrentRemote.TokenSources.Imap
                                     Token token = new Token(match.Value);
                                     if (!tokens.Contains(token))
                                     {
-                                        t += 1;
+                                        addedTokenCount += 1;
                                         tokens.Add(token);
                                     }
                                 }
