@@ -70,8 +70,7 @@ namespace uTorrentRemote.TokenDispatchers
             var now = DateTime.Now;
             //the worker's thread id keeps apart the files of two dispatchers saved in the same millisecond
             string filename = string.Format("{0:D4}-{1:D2}-{2:D2}_{3:D2}-{4:D2}-{5:D2}_{6}_{7}.torrent", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond, System.Threading.Thread.CurrentThread.ManagedThreadId);
-            string path = Path.Combine(dir,filename);
-            return path;
+            return Path.Combine(dir,filename);
         }
 
         protected virtual void worker()

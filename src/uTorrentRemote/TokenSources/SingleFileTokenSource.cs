@@ -35,8 +35,7 @@ namespace uTorrentRemote.TokenSources
 
         public Token FetchNextToken()
         {
-            Token token = new Token(rdr.ReadLine());
-            return token;
+            return new Token(rdr.ReadLine());
         }
 
         #endregion

@@ -231,7 +231,7 @@ namespace uTorrentRemote.TokenSources.Imap
             {
 
                 currentMessage = new ImapMessage();
-                currentMessage.Id = (ids[currentIndex - 1]);
+                currentMessage.Id = ids[currentIndex - 1];
                 IMAP_Envelope imapEnvelope = e.Value;
                 if (imapEnvelope.From == null || string.IsNullOrWhiteSpace(imapEnvelope.Subject)) { }
                 else
@@ -251,8 +251,7 @@ namespace uTorrentRemote.TokenSources.Imap
                 {
                     storeStream.Position = 0;
                     StreamReader rdr = new StreamReader(storeStream);
-                    string s = rdr.ReadToEnd();
-                    currentMessage.Body = s;
+                    currentMessage.Body = rdr.ReadToEnd();
                     result.Add(currentMessage);
                     countToLoad--;
                 };
